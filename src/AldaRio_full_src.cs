@@ -183,7 +183,7 @@ public class SignInForm : Form
         // logged, and the form closes either way.
         if (shot != null) Shown += delegate { System.Threading.ThreadPool.QueueUserWorkItem(delegate
         { System.Threading.Thread.Sleep(1200); BeginInvoke((Action)delegate
-        { try { using (System.Drawing.Bitmap b = new System.Drawing.Bitmap(Width, Height)) { DrawToBitmap(b, new System.Drawing.Rectangle(0, 0, Width, Height)); b.Save(shot, System.Drawing.Imaging.ImageFormat.Png); } }
+        { try { using (System.Drawing.Bitmap b = new System.Drawing.Bitmap(Width, Height)) { MainForm.DrawTo(this, b); b.Save(shot, System.Drawing.Imaging.ImageFormat.Png); } }
           catch (Exception ex) { _env.Log("shot: " + ex.Message); } Close(); }); }); };
     }
 
@@ -255,7 +255,7 @@ public class FoundForm : Form
         // the offer was shown and always ends with No.
         if (shot != null) Shown += delegate { System.Threading.ThreadPool.QueueUserWorkItem(delegate
         { System.Threading.Thread.Sleep(800); BeginInvoke((Action)delegate
-        { try { using (System.Drawing.Bitmap b = new System.Drawing.Bitmap(Width, Height)) { DrawToBitmap(b, new System.Drawing.Rectangle(0, 0, Width, Height)); b.Save(shot, System.Drawing.Imaging.ImageFormat.Png); } }
+        { try { using (System.Drawing.Bitmap b = new System.Drawing.Bitmap(Width, Height)) { MainForm.DrawTo(this, b); b.Save(shot, System.Drawing.Imaging.ImageFormat.Png); } }
           catch (Exception ex) { env.Log("shot: " + ex.Message); } env.Log("found: offer shown (" + inst.Dir + ")"); DialogResult = DialogResult.No; Close(); }); }); };
     }
 }

@@ -289,5 +289,9 @@ namespace AldaRio
 			void SetPath([MarshalAs(UnmanagedType.LPWStr)] string file);
 		}
 
+		/// <summary>The shell's link object (CLSID_ShellLink); off Windows, creating it throws.</summary>
+		[ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+		class CShellLink { }
+
 	}
 }

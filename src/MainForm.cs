@@ -1866,7 +1866,7 @@ namespace AldaRio
                 Close();
                 return;
             }
-            bool ok = r.State == State.Ready || r.State == State.Updated;
+            bool ok = r.State == State.UpToDate || r.State == State.Updated;
             // The status shows as a warning unless it is Ready or Updated. NotInstalled is also
             // shown plainly, since it is not a fault.
             SetStatus(r.Message + (ok && _u != null && _u.ShortcutNote != null ? "\n" + _u.ShortcutNote : ""), !ok && r.State != State.NotInstalled);
@@ -1894,7 +1894,7 @@ namespace AldaRio
                 _autoplay = false;
                 // A Ready check gets the countdown. Updated files start Play at once, since the
                 // player has already waited.
-                if (r.State == State.Ready) StartCountdown();
+                if (r.State == State.UpToDate) StartCountdown();
                 else { _env.Log("autoplay: the game is ready (" + r.State + "), Play"); BeginInvokeSafe((Action)Play); }
             }
             // Test hook: pretends the connection failed with the given code, so the captions can be
@@ -1916,12 +1916,22 @@ namespace AldaRio
             {
                 using (var bmp = new Bitmap(Width, Height))
                 {
-                    DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height));
+                    DrawTo(this, bmp);
                     bmp.Save(_shot, System.Drawing.Imaging.ImageFormat.Png);
                 }
             }
             catch (Exception x) { _env.Log("shot: " + x.Message); }
             Close();
+        }
+
+        /// <summary>Paints a window into a bitmap of its size for the test screenshots. Mono's
+        /// DrawToBitmap paints the form without its controls, so there the pending paints are done
+        /// and the window's client area is copied from the screen.</summary>
+        public static void DrawTo(Form f, Bitmap b)
+        {
+            if (Type.GetType("Mono.Runtime") == null) { f.DrawToBitmap(b, new Rectangle(0, 0, f.Width, f.Height)); return; }
+            Application.DoEvents();
+            using (var g = Graphics.FromImage(b)) g.CopyFromScreen(f.PointToScreen(Point.Empty), Point.Empty, f.ClientSize);
         }
 
         // Autoplay: when started by rfclient.exe and the game is ready, a three second countdown,

@@ -315,8 +315,10 @@ namespace AldaRio
 
         public static string CurrentSid()
         {
-            // This is the SID that access-denied messages compare against AllowedSid.
-            using (var id = WindowsIdentity.GetCurrent()) return id.User.Value;
+            // This is the SID that access-denied messages compare against AllowedSid. A platform
+            // without SIDs (Mono leaves WindowsIdentity.User unimplemented) gives null.
+            try { using (var id = WindowsIdentity.GetCurrent()) return id.User?.Value; }
+            catch (NotImplementedException) { return null; }
         }
 
         /// <summary>
