@@ -454,6 +454,8 @@ namespace AldaRio
             _sLoginBox.Controls.AddRange(new Control[] { _sLogin, _sPw, _sSignIn, _sLoginErr, _sToRegister, _sHaveLink, _sLink, _sUse });
 
             _pgStatus.Controls.AddRange(new Control[] { _sState, _sInfo, _sSteps, _sLoginBox, _sRefresh, _sOpen, _sForget });
+            // The sign-in panel overlaps the info labels, so it goes on top of them.
+            _sLoginBox.BringToFront();
             _sSignIn.Click += delegate { SignInClick(); };
             KeyEventHandler key = (s, e) =>
             {
