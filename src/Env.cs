@@ -202,7 +202,7 @@ namespace AldaRio
 			var p = Path.GetFullPath(path);
 
 			foreach(var dir in new[]{Downloads(), Path.GetTempPath()})
-				if(!string.IsNullOrEmpty(dir) && (p + @"\").StartsWith(dir.TrimEnd('\\') + @"\", StringComparison.OrdinalIgnoreCase))
+				if(!string.IsNullOrEmpty(dir) && (p + Path.DirectorySeparatorChar).StartsWith(dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
 					return true;
 
 			return false;

@@ -177,10 +177,10 @@ namespace AldaRio {
             // config when it is missing but a regular entry can never overwrite it.
             if (Protected(rel) && !(once && rel.Equals("rfclient.ini", StringComparison.OrdinalIgnoreCase)))
                 return false;
-            // Last check: the resolved full path must start with Dir plus a backslash, so a path
+            // Last check: the resolved full path must start with Dir plus a separator, so a path
             // that resolves to Dir itself or to a sibling folder fails.
-            string full = System.IO.Path.GetFullPath(System.IO.Path.Combine(Dir, rel.Replace('/', '\\')));
-            return full.StartsWith(Dir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+            string full = System.IO.Path.GetFullPath(System.IO.Path.Combine(Dir, rel.Replace('/', Path.DirectorySeparatorChar)));
+            return full.StartsWith(Dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ namespace AldaRio {
         /// through SafePath.
         /// </summary>
         private string Full(string rel) {
-            return Path.Combine(Dir, rel.Replace('/', '\\'));
+            return Path.Combine(Dir, rel.Replace('/', Path.DirectorySeparatorChar));
         }
 
         // ------------------------------------------------------------------
@@ -1021,9 +1021,9 @@ namespace AldaRio {
                 };
                 foreach (var sys in system) {
                     if (string.IsNullOrEmpty(sys)) continue;
-                    // Both sides end in a backslash, so "C:\Program Files" matches itself and its
+                    // Both sides end in a separator, so "C:\Program Files" matches itself and its
                     // subfolders but not "C:\Program Files2".
-                    if ((full + "\\").StartsWith(sys.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                    if ((full + Path.DirectorySeparatorChar).StartsWith(sys.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         return L.S("folder_protected");
                 }
                 // A drive root such as "D:\" is refused.
@@ -1253,8 +1253,8 @@ namespace AldaRio {
             if (e == null || string.IsNullOrEmpty(e.Path) || e.IsOnce || Protected(e.Path)) return null;
             if (e.Path.IndexOf('\\') >= 0 || e.Path.IndexOf(':') >= 0) return null;
             if (e.Path.Split('/').Any(x => x.Length == 0 || x == "." || x == "..")) return null;
-            string root = env.GameDir.TrimEnd('\\') + "\\";
-            string full = Path.GetFullPath(Path.Combine(env.GameDir, e.Path.Replace('/', '\\')));
+            string root = env.GameDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(Path.Combine(env.GameDir, e.Path.Replace('/', Path.DirectorySeparatorChar)));
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full : null;
         }
 
@@ -1301,10 +1301,10 @@ namespace AldaRio {
                     if (failed <= 5) env.Log("remove " + e.Path + ": " + ex.Message);
                 }
             }
-            string root = env.GameDir.TrimEnd('\\');
+            string root = env.GameDir.TrimEnd(Path.DirectorySeparatorChar);
             var all = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var d in dirs)
-                for (string p = d; p != null && p.Length > root.Length && p.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase); p = Path.GetDirectoryName(p))
+                for (string p = d; p != null && p.Length > root.Length && p.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); p = Path.GetDirectoryName(p))
                     all.Add(p);
             foreach (var d in all.OrderByDescending(x => x.Length)) {
                 try {
@@ -1521,7 +1521,7 @@ namespace AldaRio {
                 var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 Action<ReuseSource, string> consider = (source, rel) => {
                     if (!SafeRel(rel)) return;
-                    string path = Path.Combine(source.Dir, rel.Replace('/', '\\'));
+                    string path = Path.Combine(source.Dir, rel.Replace('/', Path.DirectorySeparatorChar));
                     // The two candidate lists often name the same file; seen makes sure it is
                     // checked only once.
                     if (!seen.Add(path)) return;
@@ -1550,7 +1550,7 @@ namespace AldaRio {
                 plan.Bytes += e.Size;
                 // The installation holding the first choice gets the blob's bytes. If A supplies 3
                 // GB of first choices and B 1 GB, Sources is A then B and MainSource is A.
-                string main = sources.First(s => copies[0].StartsWith(s.Dir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)).Dir;
+                string main = sources.First(s => copies[0].StartsWith(s.Dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)).Dir;
                 bySource.TryGetValue(main, out long had);
                 bySource[main] = had + e.Size;
             }
@@ -1625,8 +1625,8 @@ namespace AldaRio {
             var res = new Dictionary<string, CacheEntry>(StringComparer.OrdinalIgnoreCase);
             string cacheDir = _env.HashCacheDir;
             if (cacheDir == null || !Directory.Exists(cacheDir)) return res;
-            // Prefixes end in a backslash, so "D:\Game" does not match files under "D:\Game2".
-            var prefixes = dirs.Select(d => d.TrimEnd('\\').ToLowerInvariant() + "\\").ToList();
+            // Prefixes end in a separator, so "D:\Game" does not match files under "D:\Game2".
+            var prefixes = dirs.Select(d => d.TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant() + Path.DirectorySeparatorChar).ToList();
             try {
                 foreach (var file in Directory.EnumerateFiles(cacheDir, "*hashcache*.tsv").Take(8)) {
                     if (new FileInfo(file).Length > 268435456L) continue;
