@@ -39,9 +39,10 @@ namespace AldaRio.Tests
         }
 
         /// <summary>Runs the launcher until it ends by itself; fails after two minutes.</summary>
-        public static string Run(string dir, string portal, params string[] more)
+        public static string Run(string dir, string portal, params string[] more) { return RunExe(typeof(Program).Assembly.Location, dir, portal, more); }
+
+        public static string RunExe(string exe, string dir, string portal, params string[] more)
         {
-            var exe = typeof(Program).Assembly.Location;
             using (var p = Process.Start(new ProcessStartInfo(exe, Program.Join(Args(dir, portal).Concat(more))) { UseShellExecute = false }))
             {
                 if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException("the launcher did not end"); }
