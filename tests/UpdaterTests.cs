@@ -7,7 +7,8 @@ namespace AldaRio.Tests
 {
     public class UpdaterTests
     {
-        static readonly byte[] Raw = Enumerable.Range(0, 65536).Select(i => (byte)(i * 7919 >> 3)).ToArray();
+        static readonly byte[] Raw = new byte[65536];
+        static UpdaterTests() { new Random(7).NextBytes(Raw); }   // does not compress: served raw
 
         static string Release(string version, string data = "A")
         {
@@ -139,6 +140,102 @@ namespace AldaRio.Tests
                 Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "offer.exe")), File.ReadAllBytes(exe));
                 System.Threading.Thread.Sleep(3000);
                 Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(exe), "AldaRio.exe.old*"));
+            }
+        }
+
+        [Fact]
+        public void The_install_folder_rules_and_the_stored_choice()
+        {
+            var env = NewEnv("http://127.0.0.1:1/");
+            var dir = Launcher.Temp();
+            Assert.Null(Updater.CheckFolder(Path.Combine(dir, "new")));
+            Assert.Equal(L.S("folder_root"), Updater.CheckFolder(Path.GetPathRoot(dir)));
+            File.WriteAllText(Path.Combine(dir, "notes.txt"), "x");
+            Assert.Equal(L.S("folder_notempty"), Updater.CheckFolder(dir));
+            File.WriteAllText(Path.Combine(dir, "RFClient.exe"), "MZ");
+            Assert.Null(Updater.CheckFolder(dir));
+            env.SaveGameDir(dir);
+            Assert.Equal(dir, Ini.Read(Path.Combine(env.StateDir, "state.ini"))["install_dir"]);
+            Assert.Equal(dir, Env.Create(new[] { "--rfu-state", env.StateDir, "--portal", "http://127.0.0.1:1/" }).GameDir);
+        }
+
+        [Fact]
+        public void An_existing_copy_is_found_through_another_state_and_taken_when_picked()
+        {
+            using (var s = new Standin(Release("1.0.0")))
+            {
+                var first = NewEnv(s.Url);
+                first.SaveGameDir(first.GameDir);
+                new Updater(first).Run(Mode.Install, true);
+                var second = NewEnv(s.Url, "--rfu-scan-states", first.StateDir);
+                Assert.Equal(first.GameDir, Installs.Best(second).Dir);
+                var picked = Installs.Choose(first.GameDir);
+                Assert.True(picked.Valid);
+                Assert.Equal("1.0.0", picked.Version);
+                Assert.Equal("noexe", Installs.Choose(second.StateDir).Problem);
+            }
+        }
+
+        [Fact]
+        public void The_server_choice_is_kept_in_the_state_and_a_fixed_portal_overrides_it()
+        {
+            var dir = Launcher.Temp();
+            File.WriteAllText(Path.Combine(dir, "state.ini"), "server = kz\r\n");
+            var env = Env.Create(new[] { "--rfu-state", dir });
+            Assert.Equal("kz", env.Region);
+            Assert.Equal(new Uri(Env.RegionUrls[1]), env.Portal);
+            env = Env.Create(new[] { "--rfu-state", dir, "--portal", "http://127.0.0.1:1/" });
+            Assert.True(env.ServerFixed);
+            Assert.Equal(new Uri("http://127.0.0.1:1/dist/"), env.Dist);
+        }
+
+        [Fact]
+        public void A_manifest_with_a_protected_or_doubled_path_is_refused()
+        {
+            foreach (var bad in new[] { new[] { "files/launcher.ini", "path launcher.ini" }, new[] { "files/RFClient_Data/DATA.bin", "duplicate" } })
+            {
+                var release = Release("1.0.0");
+                File.WriteAllText(Path.Combine(release, bad[0]), "x");
+                using (var s = new Standin(release))
+                {
+                    var env = NewEnv(s.Url);
+                    var r = new Updater(env).Run(Mode.Check, true);
+                    Assert.Equal(State.ServerError, r.State);
+                    Assert.Contains(bad[1], r.Message);
+                    Assert.False(Directory.Exists(env.GameDir));
+                }
+            }
+        }
+
+        [Fact]
+        public void A_blob_that_does_not_match_its_hash_is_refused_and_nothing_is_placed()
+        {
+            var release = Release("1.0.0");
+            using (var s = new Standin(release))
+            {
+                var raw = Enumerable.Repeat((byte)1, Raw.Length).ToArray();
+                File.WriteAllBytes(Path.Combine(release, "files", "RFClient_Data", "raw.bin"), raw);
+                var env = NewEnv(s.Url);
+                var r = new Updater(env).Run(Mode.Install, true);
+                Assert.Equal(State.DownloadFailed, r.State);
+                Assert.Contains("content does not match", r.Message);
+                Assert.False(File.Exists(Path.Combine(env.GameDir, "RFClient.exe")));
+            }
+        }
+
+        [Fact]
+        public void A_partial_download_is_resumed_where_it_stopped()
+        {
+            using (var s = new Standin(Release("1.0.0")))
+            {
+                var env = NewEnv(s.Url);
+                var sha = Updater.Hex(System.Security.Cryptography.SHA256.Create().ComputeHash(Raw));
+                var tmp = Path.Combine(env.GameDir, "_update", "tmp");
+                Directory.CreateDirectory(tmp);
+                File.WriteAllBytes(Path.Combine(tmp, sha + ".part"), Raw.Take(40000).ToArray());
+                Assert.Equal(State.Updated, new Updater(env).Run(Mode.Install, true).State);
+                Assert.Contains("resuming at 40000 of 65536 bytes", Log(env));
+                Assert.Equal(Raw, File.ReadAllBytes(Path.Combine(env.GameDir, "RFClient_Data", "raw.bin")));
             }
         }
     }
