@@ -1,8 +1,10 @@
-// Stand-in for the RF Unity portal, which cannot be had here: one web application bound to
-// 127.0.0.1 only that serves the portal's API (Accounts.cs) and its dist/ download area (Dist.cs).
+// Stand-in for the RF Unity portal, its relay and the game server, which cannot be had here: one
+// web application bound to 127.0.0.1 only that serves the portal's API (Accounts.cs), its dist/
+// download area (Dist.cs) and its relay (Relay.cs), and hosts the game server (GameServer.cs).
 // Options: --port (0 picks a free one), --release <folder>, --version, --data <folder>,
-// --launcher-exe and --launcher-version (a self-update offer), --game-login-port, --pow-bits,
-// --min-fill. Once it listens it prints one line "ready portal=http://127.0.0.1:<port>/ ...".
+// --launcher-exe and --launcher-version (a self-update offer), --game-login-port, --game-zone-port,
+// --game-voice-port (0 picks free ones), --pow-bits, --min-fill, --tickets on|off. Once it listens
+// it prints one line "ready portal=http://127.0.0.1:<port>/ login=<p> zone=<p> voice=<p>".
 using System.Net;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -20,8 +22,8 @@ public static class Program
         var release = Opt("--release", null) ?? throw new ArgumentException("--release <folder> is required");
         var data = Path.GetFullPath(Opt("--data", "standin-data"));
         Directory.CreateDirectory(data);
-        int loginPort = int.Parse(Opt("--game-login-port", "10001"));
-        var dist = Dist.Build(release, data, Opt("--version", null), Opt("--launcher-exe", null), Opt("--launcher-version", null), loginPort);
+        var game = new GameServer(int.Parse(Opt("--game-login-port", "10001")), int.Parse(Opt("--game-zone-port", "10002")), int.Parse(Opt("--game-voice-port", "10003")));
+        var dist = Dist.Build(release, data, Opt("--version", null), Opt("--launcher-exe", null), Opt("--launcher-version", null), game.LoginPort);
         var portal = new Accounts(data, int.Parse(Opt("--pow-bits", "18")), int.Parse(Opt("--min-fill", "8")));
 
         var builder = WebApplication.CreateSlimBuilder();
@@ -30,10 +32,11 @@ public static class Program
         var app = builder.Build();
         dist.Map(app);
         portal.Map(app);
+        new Relay(portal, game, Opt("--tickets", "on") == "on").Map(app);
         app.MapFallback(ctx => Reply(ctx, 404, new { code = "not_found" }));
         await app.StartAsync();
         var port = new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First()).Port;
-        Console.WriteLine($"ready portal=http://127.0.0.1:{port}/ login={loginPort}");
+        Console.WriteLine($"ready portal=http://127.0.0.1:{port}/ login={game.LoginPort} zone={game.ZonePort} voice={game.VoicePort}");
         await app.WaitForShutdownAsync();
     }
 
