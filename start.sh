@@ -12,7 +12,7 @@ rel=run/release
 rm -rf "$rel" && mkdir -p "$rel/files/RFClient_Data" "$rel/groups/hd_chars/RFClient_Data/hd" run/state run/game/_update
 echo 1.0.0 > "$rel/version.txt"
 cp stubs/RFClient/bin/Debug/net48/RFClient.exe "$rel/files/"
-head -c 3000000 /dev/urandom > "$rel/files/RFClient_Data/data.bin"
+head -c 3000000 < <(yes 'RF Unity game data') > "$rel/files/RFClient_Data/data.bin"
 head -c 200000 /dev/zero > "$rel/groups/hd_chars/RFClient_Data/hd/chars.bin"
 [ -f run/game/rfclient.ini ] || printf 'host = 127.0.0.1\r\nport = 10001\r\n' > run/game/rfclient.ini
 dotnet stubs/Portal/bin/Debug/net10.0/Portal.dll --release "$rel" --data run/portal-data > run/portal.log 2>&1 &
