@@ -172,7 +172,8 @@ namespace AldaRio
                 // A stream that ended or a voice failure in a session that worked is no error.
                 if (t.StreamsOpened > 0 || t.StreamsFailed == 0) return null;
                 var m = Regex.Match(t.LastError ?? "", @"HTTP (\d{3})");
-                var c = new RelayCheck { Status = m.Success ? int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 0 };
+                // Mono's ClientWebSocket drops the HTTP status of a refused stream: the relay is asked again.
+                var c = m.Success ? new RelayCheck { Status = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) } : HttpsTransport.Check(env, relayBase, token);
                 return MainForm.ConnText(env, c.ConnCode, c.Status);
             }
         }

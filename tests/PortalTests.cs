@@ -9,7 +9,7 @@ namespace AldaRio.Tests
 {
     public class PortalTests
     {
-        const string Password = "Tr0ub4dor&3";
+        internal const string Password = "Tr0ub4dor&3";
 
         static Env NewEnv(string portal)
         {
@@ -20,7 +20,7 @@ namespace AldaRio.Tests
         static Standin Portal() { return new Standin(Standin.Release("1.0.0", "files/RFClient.exe", "MZ")); }
 
         /// <summary>Applies as the registration page does: a solved challenge, sent after the minimum fill time.</summary>
-        static ApiResult Apply(PortalClient pc, string login, Func<string, string> nonceFor = null)
+        internal static ApiResult Apply(PortalClient pc, string login, Func<string, string> nonceFor = null)
         {
             var ch = pc.Challenge();
             var nonce = (nonceFor ?? (c => PortalClient.Solve(c, int.Parse(ch.Str("bits")))))(ch.Str("challenge"));
