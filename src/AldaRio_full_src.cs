@@ -203,8 +203,9 @@ public class SignInForm : Form
         {
             ApiResult r = MainForm.SignIn(_env, _pc, login, pw);
             // Back on the UI thread. A failure keeps the dialog open with the error text and
-            // selects the password so it can be retyped.
-            BeginInvoke((Action)delegate
+            // selects the password so it can be retyped. A dialog the player closed meanwhile is
+            // gone, and BeginInvoke then throws: there is nothing left to show the answer in.
+            try { BeginInvoke((Action)delegate
             {
                 _ok.Enabled = true;
                 if (r.Ok)
@@ -215,7 +216,8 @@ public class SignInForm : Form
                     Result = r; DialogResult = DialogResult.OK; Close();
                 }
                 else { _err.Text = MainForm.SignInError(r); _pw.SelectAll(); _pw.Focus(); }
-            });
+            }); }
+            catch (InvalidOperationException) { }
         });
     }
 }
@@ -429,9 +431,11 @@ public class FeedbackForm : Form
         // Each part is a field name, a file name and its bytes. Screenshots carry their full local
         // path as the file name.
         var files = new List<Tuple<string, string, byte[]>>();
-        // Read here, so a screenshot deleted after it was added makes File.ReadAllBytes throw
-        // before anything is sent.
-        foreach (string p in _shots.Items) files.Add(Tuple.Create("screenshot", p, File.ReadAllBytes(p)));
+        // Read here, so a screenshot moved or deleted after it was added stops the send with
+        // fb_badfile before anything is sent.
+        foreach (string p in _shots.Items)
+            try { files.Add(Tuple.Create("screenshot", p, File.ReadAllBytes(p))); }
+            catch (Exception) { _err.Text = L.S("fb_badfile", Path.GetFileName(p)); return; }
         if (_log.Checked) { byte[] lg = PlayerLog(); if (lg != null) files.Add(Tuple.Create("log", "Player.log", lg)); }
 
         // Disabling _send blocks a double submit until the result comes back.
@@ -439,7 +443,9 @@ public class FeedbackForm : Form
         Task.Run(delegate
         {
             ApiResult r = _pc.Feedback(fields, files);
-            BeginInvoke((Action)delegate
+            // A window the player closed meanwhile is gone, and BeginInvoke then throws: there is
+            // nothing left to show the answer in.
+            try { BeginInvoke((Action)delegate
             {
                 _send.Enabled = true; _send.Text = L.P("fb.submit");
                 // On success, {id} in the message becomes the returned id, or "?" if none, and the
@@ -450,7 +456,8 @@ public class FeedbackForm : Form
                 else { _err.Text = r.Code == "unauthorized" ? L.P("fb.not_approved")
                                       : (r.Code == "busy" && L.HasP("fb.busy")) ? L.P("fb.busy")
                                       : MainForm.ErrText(r.Code); }
-            });
+            }); }
+            catch (InvalidOperationException) { }
         });
     }
 }

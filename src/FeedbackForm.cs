@@ -176,9 +176,11 @@ namespace AldaRio
                 new KeyValuePair<string, string>("launcher_version", _env.Own.ToString(3))
             };
             var files = new List<Tuple<string, string, byte[]>>();
-            // Screenshots are read on the UI thread, so a file that was deleted or locked after it
-            // was picked throws here.
-            foreach (string shot in _shots.Items) files.Add(Tuple.Create("screenshot", shot, File.ReadAllBytes(shot)));
+            // Screenshots are read on the UI thread; a file that was deleted or locked after it was
+            // picked is named in the error text and nothing is sent.
+            foreach (string shot in _shots.Items)
+                try { files.Add(Tuple.Create("screenshot", shot, File.ReadAllBytes(shot))); }
+                catch (Exception) { _err.Text = L.S("fb_badfile", Path.GetFileName(shot)); return; }
             if (_log.Checked)
             {
                 var pl = PlayerLog();
@@ -191,8 +193,9 @@ namespace AldaRio
             {
                 var r = _pc.Feedback(fields, files);
                 // The portal call runs off the UI thread, so controls are touched only through
-                // BeginInvoke.
-                BeginInvoke(new Action(() =>
+                // BeginInvoke, which throws once the player has closed the window: the answer then
+                // has nothing left to be shown in.
+                try { BeginInvoke(new Action(() =>
                 {
                     _send.Enabled = true;
                     _send.Text = L.P("fb.submit");
@@ -206,7 +209,8 @@ namespace AldaRio
                         // An "unauthorized" reply gets the same text as a missing token.
                         _err.Text = r.Code == "unauthorized" ? L.P("fb.not_approved") : MainForm.ErrText(r.Code);
                     }
-                }));
+                })); }
+                catch (InvalidOperationException) { }
             });
         }
     }

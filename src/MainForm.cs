@@ -277,7 +277,7 @@ namespace AldaRio
             };
             // The feedback window gets the installed version when a check has already run, and
             // null before that.
-            _btnFeedback.Click += delegate { new FeedbackForm(_env, _pc, _u != null ? _u.InstalledVersion : null).ShowDialog(this); };
+            _btnFeedback.Click += delegate { using (var f = new FeedbackForm(_env, _pc, _u != null ? _u.InstalledVersion : null)) f.ShowDialog(this); };
 
             _btnRetry = new Button
             {

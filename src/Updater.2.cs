@@ -359,6 +359,8 @@ namespace AldaRio
                     // A 416 usually means the partial file is out of step with the server, so it
                     // is deleted and the next attempt starts clean.
                     if (hr != null && hr.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable) { try { File.Delete(part); } catch (Exception) { } }
+                    // The error reply is closed, so its connection goes back for the next attempt.
+                    if (hr != null) hr.Close();
                     last = wex;
                 }
                 catch (Exception ex) { last = ex; }

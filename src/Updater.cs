@@ -617,6 +617,8 @@ namespace AldaRio {
                     if (r != null && r.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable) {
                         try { File.Delete(part); } catch (Exception) { }
                     }
+                    // The error reply is closed, so its connection goes back for the next attempt.
+                    if (r != null) r.Close();
                     last = we;
                 } catch (Exception ex) {
                     last = ex;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace AldaRio.Tests
@@ -100,6 +101,17 @@ namespace AldaRio.Tests
                 Assert.Equal(png, File.ReadAllBytes(Path.Combine(saved, "screenshot-1.png")));
                 Assert.Equal("AB", File.ReadAllText(Path.Combine(saved, "Player.log")));
                 Assert.Contains("Grey button", File.ReadAllText(Path.Combine(saved, "fields.json")));
+
+                // A screenshot that is gone when Send is pressed is named in the window; nothing is sent.
+                using (var f = new FeedbackForm(env, pc, "1.0.0"))
+                {
+                    f.Show();
+                    foreach (var t in f.Controls.OfType<TextBox>()) t.Text = "Gone";
+                    f.Controls.OfType<ListBox>().Single().Items.Add(Path.Combine(s.Data, "gone.png"));
+                    f.Controls.OfType<Button>().Single(b => b.Text == L.P("fb.submit")).PerformClick();
+                    Assert.Contains(f.Controls.OfType<Label>(), l => l.Text == L.S("fb_badfile", "gone.png"));
+                    Assert.False(Directory.Exists(Path.Combine(s.Data, "feedback", "2")));
+                }
             }
         }
     }
