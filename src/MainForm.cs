@@ -355,7 +355,7 @@ namespace AldaRio
                 Text = L.S("hd_textures"),
                 Location = new Point(14, 428),
                 Size = new Size(500, 22),
-                Checked = _env.WantGroup("hd_chars"),
+                Checked = _env.WantGroup(Env.HdGroup),
                 Visible = false
             };
             // The box stays hidden until UpdateHd finds the "hd_chars" group in a manifest.
@@ -990,7 +990,7 @@ namespace AldaRio
                         // Uses the current check's Updater, or a new one if no check ran. It
                         // returns the component's file, and a license file or null.
                         var dll = (_u ?? new Updater(_env)).FetchVpnFiles(out license);
-                        var endpoint = "203.0.113.10:51821";
+                        var endpoint = TunnelConfig.DefaultEndpoint;
                         // If the access data cannot be parsed, the installer gets the fixed
                         // endpoint instead.
                         try { endpoint = WgConf.Parse(conf, null, true).EndpointText; } catch (FormatException) { }
@@ -1018,7 +1018,7 @@ namespace AldaRio
                     Ui(() => { SetStatus(L.S("conn_connecting"), false); _bar.Style = ProgressBarStyle.Marquee; });
                     // The service answers with text. "ok up" starts a success, and "err refused"
                     // starts a refusal of the access data.
-                    var answer = VpnClient.Up(conf, "AldaRioTunnel", true);
+                    var answer = VpnClient.Up(conf, TunnelConfig.PipeName, true);
                     steps.Note("answer: " + answer);
                     if (answer.StartsWith("err refused"))
                     {
@@ -1053,7 +1053,7 @@ namespace AldaRio
                         {
                             conf = renewed;
                             steps.Step("connect again", null);
-                            answer = VpnClient.Up(conf, "AldaRioTunnel", true);
+                            answer = VpnClient.Up(conf, TunnelConfig.PipeName, true);
                             steps.Note("answer: " + answer);
                         }
                     }
@@ -1082,8 +1082,8 @@ namespace AldaRio
                         {
                             // The service's status is logged and the tunnel taken down. Errors
                             // here are swallowed, since the player already gets conn_noserver.
-                            state = VpnClient.Call("status", "AldaRioTunnel", false, 2000);
-                            VpnClient.Call("down", "AldaRioTunnel", false, 2000);
+                            state = VpnClient.Call("status", TunnelConfig.PipeName, false, 2000);
+                            VpnClient.Call("down", TunnelConfig.PipeName, false, 2000);
                         }
                         catch (Exception) { }
                         steps.Note("server not reachable through the connection, " + state);
@@ -1104,7 +1104,7 @@ namespace AldaRio
             if (failed != null)
             {
                 // If the game fails to start, the tunnel it was brought up for is taken down.
-                if (tunnel) { try { VpnClient.Call("down", "AldaRioTunnel", false, 2000); } catch (Exception) { } }
+                if (tunnel) { try { VpnClient.Call("down", TunnelConfig.PipeName, false, 2000); } catch (Exception) { } }
                 return L.S("launchfailed", failed);
             }
             string watch = null;
@@ -1112,7 +1112,7 @@ namespace AldaRio
             {
                 // Asks the service to watch the game's process ID. A failed call is only logged,
                 // and the launcher then waits for the game itself.
-                try { watch = VpnClient.Call("watch " + game.Id, "AldaRioTunnel", false, 2000); }
+                try { watch = VpnClient.Call("watch " + game.Id, TunnelConfig.PipeName, false, 2000); }
                 catch (Exception x) { _env.Log("watch: " + x.Message); }
             }
             // The service takes the connection down when the game ends: the launcher has nothing left to do.
@@ -1122,7 +1122,7 @@ namespace AldaRio
                 // taken down.
                 if (!Program.GameKeepsRunning(_env, game))
                 {
-                    if (tunnel) { try { VpnClient.Call("down", "AldaRioTunnel", false, 2000); } catch (Exception) { } }
+                    if (tunnel) { try { VpnClient.Call("down", TunnelConfig.PipeName, false, 2000); } catch (Exception) { } }
                     return L.S("launchfailed", "exit code " + game.ExitCode);
                 }
                 // ExitAfterStart never returns normally: it throws WindowGone.
@@ -1139,7 +1139,7 @@ namespace AldaRio
             });
             game.WaitForExit();
             _gameRunning = false;
-            if (tunnel) { try { VpnClient.Call("down", "AldaRioTunnel", false, 2000); } catch (Exception) { } }
+            if (tunnel) { try { VpnClient.Call("down", TunnelConfig.PipeName, false, 2000); } catch (Exception) { } }
             Ui(() =>
             {
                 SetStatus(L.S("game_closed"), false);
@@ -1684,8 +1684,8 @@ namespace AldaRio
         private void UpdateHd()
         {
             // With no check yet, the lookup gets a null manifest.
-            var g = Updater.FindGroup(_env, _u != null ? _u.LastManifest : null, "hd_chars");
-            _hdSync = true; _chkHd.Checked = _env.WantGroup("hd_chars"); _hdSync = false;
+            var g = Updater.FindGroup(_env, _u != null ? _u.LastManifest : null, Env.HdGroup);
+            _hdSync = true; _chkHd.Checked = _env.WantGroup(Env.HdGroup); _hdSync = false;
             _chkHd.Visible = g != null;
             // The size shown is the group's stored size, or the sum of its files' stored sizes
             // when that is zero. Zero leaves the size out of the caption.
@@ -1707,7 +1707,7 @@ namespace AldaRio
                 StartCheck(Mode.Check);
                 return;
             }
-            var g = Updater.FindGroup(_env, _u != null ? _u.LastManifest : null, "hd_chars");
+            var g = Updater.FindGroup(_env, _u != null ? _u.LastManifest : null, Env.HdGroup);
             int n;
             long have = Updater.GroupOnDisk(_env, g, out n);
             // With no files on disk, unticking just records the choice.
@@ -2058,7 +2058,7 @@ namespace AldaRio
                     string status = null;
                     // A 300 ms status call. An answer starting with "ok up " means the tunnel is
                     // up, and otherwise the server is probed directly with an 800 ms timeout.
-                    try { if (VpnClient.Installed()) status = VpnClient.Call("status", "AldaRioTunnel", false, 300); } catch (Exception) { }
+                    try { if (VpnClient.Installed()) status = VpnClient.Call("status", TunnelConfig.PipeName, false, 300); } catch (Exception) { }
                     if (status != null && status.StartsWith("ok up ")) txt = L.S("conn_on");
                     else if (Env.Reachable(h, reportPort, 800)) txt = L.S("conn_direct");
                     else txt = L.S("conn_off");

@@ -44,14 +44,14 @@ namespace AldaRio
 
         public static TunnelHost FromRegistry(Action<string> log)
         {
-            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\RF Unity\Tunnel"))
+            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(TunnelConfig.RegKey))
             {
-                if (k == null) throw new InvalidOperationException("not configured (" + @"HKLM\SOFTWARE\RF Unity\Tunnel" + ")");
+                if (k == null) throw new InvalidOperationException("not configured (HKLM\\" + TunnelConfig.RegKey + ")");
                 string sid = k.GetValue("AllowedSid") as string;
                 // A missing Endpoints value falls back to the one built-in endpoint; commas and
                 // semicolons both separate entries, and empty entries are dropped.
-                string[] eps = (k.GetValue("Endpoints") as string ?? "203.0.113.10:51821").Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
-                return new TunnelHost(log, "AldaRioTunnel", sid, eps, false);
+                string[] eps = (k.GetValue("Endpoints") as string ?? TunnelConfig.DefaultEndpoint).Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+                return new TunnelHost(log, TunnelConfig.PipeName, sid, eps, false);
             }
         }
 
@@ -133,7 +133,7 @@ namespace AldaRio
             {
                 try
                 {
-                    if (cmd == "version") return "ok " + 1;
+                    if (cmd == "version") return "ok " + TunnelConfig.Protocol;
                     if (cmd == "status") return StatusLine();
                     if (cmd == "down") { DownNow("request"); return "ok down"; }
                     if (cmd == "watch")

@@ -66,7 +66,7 @@ namespace AldaRio
             // while the old service holds the files, copying fails with "in use".
             try
             {
-                using (var sc = new System.ServiceProcess.ServiceController("AldaRioTunnel"))
+                using (var sc = new System.ServiceProcess.ServiceController(TunnelConfig.ServiceName))
                 {
                     if (sc.Status != System.ServiceProcess.ServiceControllerStatus.Stopped)
                     {
@@ -144,35 +144,35 @@ namespace AldaRio
 
             // CreateSubKey also opens an existing key, so a reinstall overwrites both values. A
             // null or empty endpoints argument falls back to the built-in default.
-            using (var k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\RF Unity\Tunnel"))
+            using (var k = Registry.LocalMachine.CreateSubKey(TunnelConfig.RegKey))
             {
                 k.SetValue("AllowedSid", sid);
                 k.SetValue("Endpoints", string.IsNullOrEmpty(endpoints)
-                    ? "203.0.113.10:51821" : endpoints);
+                    ? TunnelConfig.DefaultEndpoint : endpoints);
             }
 
             // An existing service is updated with config, so a reinstall changes its path and
             // account without a delete and create; otherwise it is created.
             var exists = System.ServiceProcess.ServiceController.GetServices()
-                .Any(s => s.ServiceName == "AldaRioTunnel");
+                .Any(s => s.ServiceName == TunnelConfig.ServiceName);
             // Two levels of quoting: the outer pair keeps binPath as one sc.exe argument, and the
             // escaped inner pair quotes the exe path so spaces survive. E.g. for C:\Program
             // Files\X\svc.exe, sc receives binPath= "\"C:\Program Files\X\svc.exe\" --service".
             var binpath = "\"\\\"" + TunnelConfig.ServiceExe + "\\\" --service\"";
             var rc = exists
-                ? Sc(log, "config AldaRioTunnel binPath= " + binpath + " start= demand obj= LocalSystem DisplayName= \"RF Unity Connection Service\"")
-                : Sc(log, "create AldaRioTunnel binPath= " + binpath + " start= demand obj= LocalSystem DisplayName= \"RF Unity Connection Service\"");
+                ? Sc(log, "config " + TunnelConfig.ServiceName + " binPath= " + binpath + " start= demand obj= LocalSystem DisplayName= \"" + TunnelConfig.DisplayName + "\"")
+                : Sc(log, "create " + TunnelConfig.ServiceName + " binPath= " + binpath + " start= demand obj= LocalSystem DisplayName= \"" + TunnelConfig.DisplayName + "\"");
             if (rc != 0) return 4;
             // The description's exit code is ignored, so a failure here does not stop the install.
-            Sc(log, "description AldaRioTunnel \"Connects RF Unity to its game server while the game runs.\"");
+            Sc(log, "description " + TunnelConfig.ServiceName + " \"Connects RF Unity to its game server while the game runs.\"");
 
             // SY and BA manage the service, interactive users may only query it,
             // the allowed user may also start and stop it.
             var sddl = "D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)(A;;CCLCSWLOCRRC;;;IU)(A;;CCLCSWRPWPLOCRRC;;;" + sid + ")";
             // sdset replaces the whole descriptor, so every ACE the service needs must be in this
             // one string. The sid appended here was validated above.
-            if (Sc(log, "sdset AldaRioTunnel " + sddl) != 0) return 5;
-            log("install: service AldaRioTunnel ready in " + dir);
+            if (Sc(log, "sdset " + TunnelConfig.ServiceName + " " + sddl) != 0) return 5;
+            log("install: service " + TunnelConfig.ServiceName + " ready in " + dir);
             return 0;
         }
 
@@ -223,9 +223,9 @@ namespace AldaRio
             if (!IsElevated()) { log("uninstall: not elevated"); return 2; }
             StopService(log);
             // The exit code is ignored, so a missing service does not abort the rest.
-            Sc(log, "delete AldaRioTunnel");
+            Sc(log, "delete " + TunnelConfig.ServiceName);
             // With throwOnMissingSubKey false, a missing key is a no-op.
-            try { Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\RF Unity\Tunnel", false); }
+            try { Registry.LocalMachine.DeleteSubKeyTree(TunnelConfig.RegKey, false); }
             catch (Exception e) { log("registry: " + e.Message); }
             // the files may still be locked for a moment, try several times
             for (int i = 0; i < 10; i++)

@@ -31,7 +31,7 @@ namespace AldaRio
 
         public TunnelService()
         {
-            this.ServiceName = "AldaRioTunnel";
+            ServiceName = TunnelConfig.ServiceName;
             CanStop = true;
             CanShutdown = true;
         }

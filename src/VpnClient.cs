@@ -61,7 +61,7 @@ namespace AldaRio
             try
             {
                 return System.ServiceProcess.ServiceController.GetServices()
-                    .Any(s => s.ServiceName == "AldaRioTunnel") && File.Exists(TunnelConfig.ServiceExe);
+                    .Any(s => s.ServiceName == TunnelConfig.ServiceName) && File.Exists(TunnelConfig.ServiceExe);
             }
             catch (Exception) { return false; }
         }
@@ -74,7 +74,7 @@ namespace AldaRio
         {
             try
             {
-                using (var k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\RF Unity\Tunnel"))
+                using (var k = Registry.LocalMachine.OpenSubKey(TunnelConfig.RegKey))
                     return k == null ? null : k.GetValue("AllowedSid") as string;
             }
             catch (Exception) { return null; }
@@ -128,7 +128,7 @@ namespace AldaRio
         {
             // Starting the service first gives it the chance to create its pipe before Connect
             // waits for it.
-            if (startService) StartService("AldaRioTunnel");
+            if (startService) StartService(TunnelConfig.ServiceName);
             // Requests are newline-terminated, e.g. "status" is sent as "status\n".
             if (!request.EndsWith("\n")) request += "\n";
             using (var c = new NamedPipeClientStream(".", pipe, PipeDirection.InOut))
@@ -142,10 +142,10 @@ namespace AldaRio
                 catch (IOException e) { throw new ConnException("C6", "pipe " + pipe + ": " + e.Message, e); }
                 // The server check applies only to the service's own pipe name; other pipe names
                 // skip it.
-                if (pipe == "AldaRioTunnel")
+                if (pipe == TunnelConfig.PipeName)
                 {
                     // the service must be the tunnel service itself, not something that grabbed the name
-                    var bad = VerifyServer(c, "AldaRioTunnel");
+                    var bad = VerifyServer(c, TunnelConfig.ServiceName);
                     if (bad != null)
                         throw new ConnException("C7", "pipe " + pipe + ": " + bad);
                 }
