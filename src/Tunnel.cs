@@ -9,32 +9,32 @@ namespace AldaRio
     public sealed class Tunnel : IDisposable
     {
         public WgConf Conf;
-        private readonly WgNative _n;
-        private IntPtr _a;
+        private readonly WgNative _native;
+        private IntPtr _adapter;
 
-        public Tunnel(WgNative n) { _n = n; }
-        public bool IsUp { get { return _a != IntPtr.Zero; } }
+        public Tunnel(WgNative n) { _native = n; }
+        public bool IsUp { get { return _adapter != IntPtr.Zero; } }
 
         /// <param name="prefix">On-link prefix length of the tunnel address.</param>
         public void Up(WgConf c, string name, Guid guid, int prefix, ushort listenPort)
         {
             // Any adapter already open is closed first, so a Tunnel holds at most one adapter.
             Down();
-            _a = _n.Create(name, "AldaRio", ref guid);
-            if (_a == IntPtr.Zero) throw new Win32Exception(Marshal.GetLastWin32Error(), "WireGuardCreateAdapter");
+            _adapter = _native.Create(name, "AldaRio", ref guid);
+            if (_adapter == IntPtr.Zero) throw new Win32Exception(Marshal.GetLastWin32Error(), "WireGuardCreateAdapter");
             try
             {
                 byte[] cfg = WgNative.BuildConfig(c, listenPort);
-                if (!_n.SetConfig(_a, cfg, (uint)cfg.Length)) throw new Win32Exception(Marshal.GetLastWin32Error(), "WireGuardSetConfiguration");
+                if (!_native.SetConfig(_adapter, cfg, (uint)cfg.Length)) throw new Win32Exception(Marshal.GetLastWin32Error(), "WireGuardSetConfiguration");
                 ulong luid;
-                _n.GetLuid(_a, out luid);
+                _native.GetLuid(_adapter, out luid);
                 // Tunnel address via IpHlpApi: a MIB_UNICASTIPADDRESS_ROW written directly.
-                IntPtr row = Marshal.AllocHGlobal(80);
+                IntPtr row = Marshal.AllocHGlobal(WgNative.UnicastRowSize);
                 try
                 {
                     // The row is zeroed before it is initialised, because only the fields written
                     // below are set explicitly afterwards.
-                    for (int i = 0; i < 80; i++) Marshal.WriteByte(row, i, 0);
+                    for (int i = 0; i < WgNative.UnicastRowSize; i++) Marshal.WriteByte(row, i, 0);
                     WgNative.InitializeUnicastIpAddressEntry(row);
                     Marshal.WriteInt16(row, 0, 2);                      // Family = AF_INET
                     uint ipb = c.Address;                               // network order on sin_addr
@@ -55,7 +55,7 @@ namespace AldaRio
                 finally { Marshal.FreeHGlobal(row); }
                 // The adapter is brought up only after the peer and address are configured. Any
                 // failure closes it again through the catch.
-                if (!_n.SetState(_a, 1)) throw new Win32Exception(Marshal.GetLastWin32Error(), "WireGuardSetAdapterState");
+                if (!_native.SetState(_adapter, 1)) throw new Win32Exception(Marshal.GetLastWin32Error(), "WireGuardSetAdapterState");
                 Conf = c;
             }
             catch { Down(); throw; }
@@ -65,16 +65,16 @@ namespace AldaRio
         public void Stats(out long handshakeAgo, out long rx, out long tx)
         {
             handshakeAgo = -1; rx = tx = 0;
-            if (_a == IntPtr.Zero) return;
+            if (_adapter == IntPtr.Zero) return;
             uint bytes = 4096;
             byte[] buf = new byte[bytes];
             // Error 234 (ERROR_MORE_DATA) means the buffer was too small; bytes then holds the
             // needed size, and up to four attempts are made.
-            for (int tries = 0; tries < 4 && !_n.GetConfig(_a, buf, ref bytes); tries++) { if (Marshal.GetLastWin32Error() != 234) return; buf = new byte[bytes]; }
+            for (int tries = 0; tries < 4 && !_native.GetConfig(_adapter, buf, ref bytes); tries++) { if (Marshal.GetLastWin32Error() != 234) return; buf = new byte[bytes]; }
             // Offset 72 of the interface block is the peer count; with no peer, the defaults are
             // kept.
             if (BitConverter.ToUInt32(buf, 72) < 1) return;
-            const int p = 80;                                    // peer offset inside interface block
+            const int p = WgNative.IfaceSize;                    // peer offset inside interface block
             tx = (long)BitConverter.ToUInt64(buf, p + 104);
             rx = (long)BitConverter.ToUInt64(buf, p + 112);
             long hs = (long)BitConverter.ToUInt64(buf, p + 120);
@@ -84,7 +84,7 @@ namespace AldaRio
 
         public void Down()
         {
-            if (_a != IntPtr.Zero) { _n.Close(_a); _a = IntPtr.Zero; }
+            if (_adapter != IntPtr.Zero) { _native.Close(_adapter); _adapter = IntPtr.Zero; }
             Conf = null;
         }
         public void Dispose() { Down(); }

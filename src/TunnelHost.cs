@@ -24,8 +24,8 @@ namespace AldaRio
         private readonly string _sid;
         private readonly string[] _endpoints;
         private readonly bool _dry;
-        private Tunnel _t;
-        private WgNative _n;
+        private Tunnel _tunnel;
+        private WgNative _native;
         private int _watchPid;
         public volatile bool Stop;
         /// <summary>
@@ -168,10 +168,10 @@ namespace AldaRio
                         if (_dry) { _log("dry run: would bring up " + conf.AddressText + " -> " + conf.EndpointText); return "ok up " + conf.AddressText + " (dry)"; }
                         // The native library is loaded on the first real up and kept for the life
                         // of the host. A dry run never loads it.
-                        if (_n == null) _n = WgNative.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wireguard.dll"));
-                        if (_t == null) _t = new Tunnel(_n);
-                        _t.Up(conf, "AldaRio", Tunnel.AdapterGuid, 24, 0);
-                        _log("tunnel up: " + conf.AddressText + " -> " + conf.EndpointText + ", driver " + _n.DriverVersion().ToString("x"));
+                        if (_native == null) _native = WgNative.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wireguard.dll"));
+                        if (_tunnel == null) _tunnel = new Tunnel(_native);
+                        _tunnel.Up(conf, "AldaRio", Tunnel.AdapterGuid, WgConf.NetPrefix, 0);
+                        _log("tunnel up: " + conf.AddressText + " -> " + conf.EndpointText + ", driver " + _native.DriverVersion().ToString("x"));
                         return "ok up " + conf.AddressText;
                     }
                     return "err unknown command";
@@ -182,14 +182,14 @@ namespace AldaRio
 
         private string StatusLine()
         {
-            if (_t == null || !_t.IsUp) return "ok down";
-            long hs, rx, tx; _t.Stats(out hs, out rx, out tx);
-            return string.Format("ok up {0} handshake={1} rx={2} tx={3}", _t.Conf.AddressText, hs, rx, tx);
+            if (_tunnel == null || !_tunnel.IsUp) return "ok down";
+            long hs, rx, tx; _tunnel.Stats(out hs, out rx, out tx);
+            return string.Format("ok up {0} handshake={1} rx={2} tx={3}", _tunnel.Conf.AddressText, hs, rx, tx);
         }
 
         private void DownNow(string why)
         {
-            if (_t != null && _t.IsUp) { _t.Down(); _log("tunnel down (" + why + ")"); }
+            if (_tunnel != null && _tunnel.IsUp) { _tunnel.Down(); _log("tunnel down (" + why + ")"); }
             _watchPid = 0;
         }
 
@@ -211,7 +211,7 @@ namespace AldaRio
                         catch (Exception) { alive = true; }
                         if (!alive) DownNow("the game exited");
                     }
-                    bool used = _t != null && _t.IsUp;
+                    bool used = _tunnel != null && _tunnel.IsUp;
                     // Stops after more than 120 seconds with no tunnel up since the last
                     // connection. A tunnel that stays up keeps the service alive no matter how
                     // long.

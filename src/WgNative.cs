@@ -79,14 +79,14 @@ namespace AldaRio
         {
             // Layout: one 80-byte interface block, one 136-byte peer block, then 24 bytes per
             // AllowedIPs entry. Two entries give 80 + 136 + 48 = 264 bytes.
-            var buf = new byte[80 + 136 + 24 * c.AllowedIps.Count];
+            var buf = new byte[IfaceSize + PeerSize + AllowedIpSize * c.AllowedIps.Count];
             // The listen-port flag is set only for a nonzero port; otherwise the port is left to
             // the driver.
             W32(buf, 0, 2 | 8 | (listenPort != 0 ? 4 : 0));      // HAS_PRIVATE_KEY|REPLACE_PEERS|HAS_LISTEN_PORT
             W16(buf, 4, listenPort);
             Buffer.BlockCopy(c.PrivateKey, 0, buf, 6, 32);
             W32(buf, 72, 1);                                     // one peer
-            const int p = 80;
+            const int p = IfaceSize;
             // Flag 4 (keepalive) and flag 2 (preshared key) are added only when those values are
             // present.
             int pflags = 1 | 8 | 32 | (c.Keepalive > 0 ? 4 : 0) | (c.PresharedKey != null ? 2 : 0); // HAS_PUBLIC_KEY|HAS_ENDPOINT|REPLACE_ALLOWED_IPS
@@ -103,7 +103,7 @@ namespace AldaRio
             W32(buf, p + 128, c.AllowedIps.Count);
             for (int i = 0; i < c.AllowedIps.Count; i++)
             {
-                int o = 80 + 136 + 24 * i;
+                int o = IfaceSize + PeerSize + AllowedIpSize * i;
                 uint ip = c.AllowedIps[i].Key;                   // network byte order
                 // The host-order uint is written high byte first, giving the octets in address
                 // order.
