@@ -75,8 +75,8 @@ public sealed class KeyboardHint
         // falls back to "--" and "-".
         string code, layout;
         // Тест-крюк (когда TestKb задан): эмуляция раскладки и Caps.
-        string forcedIv = string.IsNullOrEmpty(TestKb) ? "" : TestKb.Split('+')[0].Trim().ToUpperInvariant();
-        if (forcedIv.Length > 0) { code = forcedIv; layout = forcedIv; }
+        string forced = string.IsNullOrEmpty(TestKb) ? "" : TestKb.Split('+')[0].Trim().ToUpperInvariant();
+        if (forced.Length > 0) { code = forced; layout = forced; }
         else try
         {
             InputLanguage cur = InputLanguage.CurrentInputLanguage;
@@ -166,7 +166,7 @@ public class SignInForm : Form
                                         Location = new System.Drawing.Point(14, 180) };
         // The badge sits just right of the password box and the warning just below it, and only
         // _pw is watched, so the login box never shows the warning.
-        KeyboardHint lang = new KeyboardHint(this, new System.Drawing.Point(366, 107), new System.Drawing.Point(160, 131), 200, _pw);
+        KeyboardHint hint = new KeyboardHint(this, new System.Drawing.Point(366, 107), new System.Drawing.Point(160, 131), 200, _pw);
         _ok = new Button { Text = L.S("lg_signin"), Location = new System.Drawing.Point(196, 206), Size = new System.Drawing.Size(140, 32),
                            Font = new System.Drawing.Font("Segoe UI", 9.5f, System.Drawing.FontStyle.Bold) };
         Button cancel = new Button { Text = L.S("lg_cancel"), Location = new System.Drawing.Point(344, 206), Size = new System.Drawing.Size(102, 32),
@@ -177,7 +177,7 @@ public class SignInForm : Form
         _ok.Click   += delegate { Go(); };
         reg.LinkClicked += delegate { DialogResult = DialogResult.Abort; Close(); };   // свой вход -> форма регистрации
         // Attach must come after the hint is built, and it wires this form's timer and events.
-        KeyboardHint.Attach(this, lang);
+        KeyboardHint.Attach(this, hint);
         // A pool thread waits 1200 ms so the form can paint, then BeginInvoke runs the capture on
         // the UI thread, because DrawToBitmap needs the form's thread. A failed save is only
         // logged, and the form closes either way.

@@ -623,7 +623,7 @@ namespace AldaRio
             // VoiceOut take the same lock while removing entries.
             lock (_open) { open = _open.ToList(); _open.Clear(); }
             foreach (var d in open)
-                try { var w3 = d as ClientWebSocket; if (w3 != null) w3.Abort(); d.Dispose(); } catch (Exception) { }
+                try { var ws = d as ClientWebSocket; if (ws != null) ws.Abort(); d.Dispose(); } catch (Exception) { }
             Log("stopped (" + StreamsOpened + " connections, " + StreamsFailed + " failed)");
         }
 
@@ -692,16 +692,16 @@ namespace AldaRio
 
             // en: Voice: a relay notice has its target address set to this computer.
             // RU: Голос: в объявлении узла адрес назначения ставится на эту машину.
-            var ver4 = new byte[30];
+            var notice = new byte[30];
             // The checks treat body bytes 1–16 as the token, 21–24 as the IPv4 address, 25–26 as
             // the little-endian port, and bytes from 27 on as untouched.
-            ver4[0] = 1;
-            for (int i = 1; i < 17; i++) ver4[i] = 0xAA;
-            ver4[21] = 10; ver4[22] = 9; ver4[23] = 0; ver4[24] = 1;
-            ver4[25] = 0x8E; ver4[26] = 108; ver4[27] = 0x90; ver4[28] = 1; ver4[29] = 1;
+            notice[0] = 1;
+            for (int i = 1; i < 17; i++) notice[i] = 0xAA;
+            notice[21] = 10; notice[22] = 9; notice[23] = 0; notice[24] = 1;
+            notice[25] = 0x8E; notice[26] = 108; notice[27] = 0x90; notice[28] = 1; notice[29] = 1;
             var voice = new List<byte>();
             voice.AddRange(frame(1, 2, new byte[100]));                          // en: keep-alive / RU: поддержание
-            voice.AddRange(frame(90, 1, ver4));                                  // en: relay notice / RU: объявление узла через
+            voice.AddRange(frame(90, 1, notice));                                // en: relay notice / RU: объявление узла через
             voice.AddRange(frame(101, 1, new byte[] { 1 }));
             var v = FramePatcher.Voice(40000);
             // The first read stops 50 bytes into the 104-byte keep-alive frame, so the patcher

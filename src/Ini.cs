@@ -19,10 +19,10 @@ namespace AldaRio
             try {
                 if (!File.Exists(path)) return d;
                 foreach (string raw in File.ReadAllLines(path)) {
-                    string L = raw.Trim(); if (L.Length == 0 || L[0] == ';' || L[0] == '#' || L[0] == '[') continue;
+                    string line = raw.Trim(); if (line.Length == 0 || line[0] == ';' || line[0] == '#' || line[0] == '[') continue;
                     // Splits at the first '=', so values may contain '='. Lines with no key are
                     // skipped. `Name = "a=b"` yields Name → a=b.
-                    int e = L.IndexOf('='); if (e <= 0) continue; d[L.Substring(0, e).Trim()] = L.Substring(e + 1).Trim().Trim('"');
+                    int e = line.IndexOf('='); if (e <= 0) continue; d[line.Substring(0, e).Trim()] = line.Substring(e + 1).Trim().Trim('"');
                 }
             } catch (Exception) {}
             // On a read error, returns whatever was parsed before it.

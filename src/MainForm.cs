@@ -82,10 +82,10 @@ namespace AldaRio
         private readonly Label _lblStatus, _lblDetail, _lblVpn, _lblVersions;
         private readonly ProgressBar _bar;
         private readonly LinkLabel _lnkRemoveVpn, _lnkPickGame;
-        private readonly ComboBox _cmbConn;
+        private readonly ComboBox _cmbServer;
         /// <summary>
         /// False until a check has settled the region for the current server choice. Changing the
-        /// server resets it, so the next check chooses again. While it is false, _lblConnNext tells
+        /// server resets it, so the next check chooses again. While it is false, _lblServerNext tells
         /// the player that the choice applies later.
         /// </summary>
         private volatile bool _regionChosen;
@@ -96,7 +96,7 @@ namespace AldaRio
         /// the change instead of treating it as a player's toggle.
         /// </summary>
         private bool _hdSync;
-        private readonly Label _lblConnNext;
+        private readonly Label _lblServerNext;
         /// <summary>
         /// These are the values stored under the "server" state key and compared with _env.Server.
         /// Index 0, "auto", is the fallback wherever a lookup fails.
@@ -305,29 +305,29 @@ namespace AldaRio
             };
             _lnkRemoveVpn.LinkClicked += delegate { RemoveVpn(); };
 
-            // Server: auto / EU / KZ. ServerModes must stay index-aligned with _cmbConn.Items.
+            // Server: auto / EU / KZ. ServerModes must stay index-aligned with _cmbServer.Items.
             var lblServer = new Label
             {
                 Text = L.S("server_mode"),
                 AutoSize = true,
                 Location = new Point(14, 404)
             };
-            _cmbConn = new ComboBox
+            _cmbServer = new ComboBox
             {
                 Location = new Point(130, 400),
                 Size = new Size(190, 23),
                 DropDownStyle = ComboBoxStyle.DropDownList
             };
-            _cmbConn.Items.AddRange(new object[] { ServerItem("auto"), ServerItem("eu"), ServerItem("kz") });
+            _cmbServer.Items.AddRange(new object[] { ServerItem("auto"), ServerItem("eu"), ServerItem("kz") });
             // IndexOf gives -1 for a stored server that is not in ServerModes, and Math.Max turns
             // that into 0, "auto". For example, a stored "us" gives -1, which becomes index 0.
-            _cmbConn.SelectedIndex = Math.Max(0, Array.IndexOf(ServerModes, _env.Server));
+            _cmbServer.SelectedIndex = Math.Max(0, Array.IndexOf(ServerModes, _env.Server));
             // A server fixed by configuration cannot be changed here. The handler below also
             // returns early in that case.
-            _cmbConn.Enabled = !_env.ServerFixed;
-            _cmbConn.SelectedIndexChanged += (sender, e) =>
+            _cmbServer.Enabled = !_env.ServerFixed;
+            _cmbServer.SelectedIndexChanged += (sender, e) =>
             {
-                var v = ServerModes[Math.Max(0, _cmbConn.SelectedIndex)];
+                var v = ServerModes[Math.Max(0, _cmbServer.SelectedIndex)];
                 // This handler is attached after the initial SelectedIndex is set, so only a
                 // player's choice reaches it. Picking the value already in use changes nothing.
                 if (_env.ServerFixed || v == _env.Server) return;
@@ -338,10 +338,10 @@ namespace AldaRio
                 // While a check, a play or the game is running, the new server only applies to the
                 // next check, and the label says so. Otherwise a check starts at once and settles
                 // the region.
-                if (_busy || _gameRunning || _playing) { _lblConnNext.Visible = true; return; }
+                if (_busy || _gameRunning || _playing) { _lblServerNext.Visible = true; return; }
                 StartCheck(Mode.Check);
             };
-            _lblConnNext = new Label
+            _lblServerNext = new Label
             {
                 Text = L.S("conn_mode_next"),
                 AutoSize = true,
@@ -365,7 +365,7 @@ namespace AldaRio
             _pgGame.Controls.AddRange(new Control[]
             {
                 title, lblFolder, _txtFolder, _btnFolder, _lnkPickGame, _lblStatus, _bar, _lblDetail,
-                _lblVpn, _lblVersions, _btnRepair, _btnFeedback, _btnRetry, _btnMain, _lnkRemoveVpn, lblServer, _cmbConn, _lblConnNext,
+                _lblVpn, _lblVersions, _btnRepair, _btnFeedback, _btnRetry, _btnMain, _lnkRemoveVpn, lblServer, _cmbServer, _lblServerNext,
                 _chkHd
             });
             // Enter anywhere on the window presses the main button, whether it reads Play or
@@ -805,7 +805,7 @@ namespace AldaRio
                     _playing = false;
                     // If the server was changed during play, the hint that the choice applies
                     // later becomes visible now.
-                    _lblConnNext.Visible = !_regionChosen;
+                    _lblServerNext.Visible = !_regionChosen;
                     if (err != null) { SetStatus(err, true); _lblVpn.Text = _vpnText; }
                 }));
             });
@@ -1774,8 +1774,8 @@ namespace AldaRio
         private void ShowServer()
         {
             // Only the text of item 0 is replaced, and the selection is kept.
-            if (_cmbConn.Items.Count > 0) _cmbConn.Items[0] = ServerItem("auto");
-            _lblConnNext.Visible = !_regionChosen;
+            if (_cmbServer.Items.Count > 0) _cmbServer.Items[0] = ServerItem("auto");
+            _lblServerNext.Visible = !_regionChosen;
         }
 
         private void StartCheck(Mode mode)
@@ -1984,7 +1984,7 @@ namespace AldaRio
             if (why != null) _env.Log("autoplay: " + why);
         }
 
-        /// <summary>Any click that is not on the Play button or the connection picker, anywhere in the
+        /// <summary>Any click that is not on the Play button or the server list, anywhere in the
         /// window, cancels the countdown (the button's own click handles Play itself). Runs once, after
         /// the controls exist.</summary>
         private void HookCountdownCancel(Control parent)
@@ -1993,7 +1993,7 @@ namespace AldaRio
             {
                 // The Play button and the server list, together with their children, are skipped.
                 // Every other control, nested ones included, cancels the countdown.
-                if (c != _btnMain && c != _cmbConn)
+                if (c != _btnMain && c != _cmbServer)
                 {
                     Control k = c;
                     k.MouseDown += delegate { StopCountdown("cancelled by a click in the window"); };
@@ -2054,13 +2054,13 @@ namespace AldaRio
                 ThreadPool.QueueUserWorkItem(_ =>
                 {
                     string txt;
-                    string h; int reportPort; _env.GameServer(out h, out reportPort);
+                    string host; int port; _env.GameServer(out host, out port);
                     string status = null;
                     // A 300 ms status call. An answer starting with "ok up " means the tunnel is
                     // up, and otherwise the server is probed directly with an 800 ms timeout.
                     try { if (VpnClient.Installed()) status = VpnClient.Call("status", TunnelConfig.PipeName, false, 300); } catch (Exception) { }
                     if (status != null && status.StartsWith("ok up ")) txt = L.S("conn_on");
-                    else if (Env.Reachable(h, reportPort, 800)) txt = L.S("conn_direct");
+                    else if (Env.Reachable(host, port, 800)) txt = L.S("conn_direct");
                     else txt = L.S("conn_off");
                     // The stored text is always updated, but the label only changes when no game
                     // is running.

@@ -1548,7 +1548,7 @@ namespace AldaRio {
 
                 var copies = known.Concat(unknown).Take(3).ToList();
                 if (copies.Count == 0) continue;
-                plan.Items.Add(new ReuseItem { E = e, From = copies });
+                plan.Items.Add(new ReuseItem { Entry = e, From = copies });
                 plan.Bytes += e.Size;
                 // The installation holding the first choice gets the blob's bytes. If A supplies 3
                 // GB of first choices and B 1 GB, Sources is A then B and MainSource is A.
@@ -1705,9 +1705,9 @@ namespace AldaRio {
             Directory.CreateDirectory(TmpDir);
 
             var opts = new ParallelOptions { MaxDegreeOfParallelism = 4 };
-            Parallel.ForEach(plan.Items.OrderByDescending(i => i.E.Size), opts, (it, loop) => {
+            Parallel.ForEach(plan.Items.OrderByDescending(i => i.Entry.Size), opts, (it, loop) => {
                 if (Cancel) { loop.Stop(); return; }
-                FileEntry e = it.E;
+                FileEntry e = it.Entry;
                 string dest = Path.Combine(TmpDir, e.Sha256);
                 string tmp = dest + ".copy";
                 foreach (var source in it.From) {
@@ -1790,7 +1790,7 @@ namespace AldaRio {
         /// One blob and up to three candidate paths, known matches first.
         /// </summary>
         private class ReuseItem {
-            public FileEntry E;
+            public FileEntry Entry;
             public List<string> From = new List<string>();
         }
 
