@@ -316,10 +316,9 @@ namespace AldaRio
                     continue; // spurious accept error: a closed listener ends with _stop
                 }
                 c.NoDelay = true;
-                var cc = c;
                 // Each connection is served on its own task, so a slow relay connect never delays
                 // the next accept.
-                Task.Run(() => ServeTcp(cc, kind));
+                Task.Run(() => ServeTcp(c, kind));
             }
         }
 
@@ -342,7 +341,7 @@ namespace AldaRio
                 // transport-wide token from Dispose. The registration links the two and is
                 // disposed right after the connect.
                 using (var cts = new CancellationTokenSource(10000))
-                using (_cts.Token.Register((Action)(() => cts.Cancel())))
+                using (_cts.Token.Register(() => cts.Cancel()))
                     await ws.ConnectAsync(new Uri(_base, kind), cts.Token);
             }
             catch (Exception e)

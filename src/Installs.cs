@@ -365,7 +365,7 @@ namespace AldaRio
             // so is a bare copy with neither. Folders without the game may match; Check
             // decides, and the ones that are no good are still listed, marked as unusable.
             add(env.ExeDir, "launcher folder", true);
-            var parent = (string)null;
+            string parent = null;
             try { parent = Path.GetDirectoryName(env.ExeDir.TrimEnd('\\')); } catch { }
             if (parent != null)
             {

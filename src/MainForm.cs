@@ -107,7 +107,7 @@ namespace AldaRio
         private static readonly Color Warn = Color.FromArgb(170, 70, 20);
         private static readonly Color Dim = Color.FromArgb(110, 110, 120);
 
-        // On-screen keyboard for the password boxes.
+        // Keyboard badge and Caps Lock warning for the password boxes.
         private readonly KeyboardHint _kbStatus, _kbReg;
 
         // registration page
@@ -385,7 +385,7 @@ namespace AldaRio
             _rMeter = new Label { Location = new Point(500, _rPw.Top + 3), Size = new Size(190, 18), ForeColor = Dim };
             _pgReg.Controls.Add(_rMeter);
             _rPw2 = RegField("password2", L.P("reg.password2"), ref y, true);
-            // One on-screen keyboard hint, placed beside the second password box, serves both
+            // One keyboard hint, placed beside the second password box, serves both
             // password boxes.
             _kbReg = new KeyboardHint(_pgReg, new Point(500, _rPw2.Top + 1), new Point(538, _rPw2.Top + 3), 158, _rPw, _rPw2);
             _rEmail = RegField("email", L.P("reg.email"), ref y, false);
@@ -1869,7 +1869,7 @@ namespace AldaRio
                 return;
             }
             bool ok = r.State == State.UpToDate || r.State == State.Updated;
-            // The status shows as a warning unless it is Ready or Updated. NotInstalled is also
+            // The status shows as a warning unless it is UpToDate or Updated. NotInstalled is also
             // shown plainly, since it is not a fault.
             SetStatus(r.Message + (ok && _u != null && _u.ShortcutNote != null ? "\n" + _u.ShortcutNote : ""), !ok && r.State != State.NotInstalled);
             _bar.Style = ProgressBarStyle.Continuous;
@@ -1894,10 +1894,10 @@ namespace AldaRio
             if (_autoplay && _shot == null && _btnMain.Enabled && _btnMain.Text == L.S("play"))
             {
                 _autoplay = false;
-                // A Ready check gets the countdown. Updated files start Play at once, since the
+                // An UpToDate check gets the countdown. Updated files start Play at once, since the
                 // player has already waited.
                 if (r.State == State.UpToDate) StartCountdown();
-                else { _env.Log("autoplay: the game is ready (" + r.State + "), Play"); BeginInvokeSafe((Action)Play); }
+                else { _env.Log("autoplay: the game is ready (" + r.State + "), Play"); BeginInvokeSafe(Play); }
             }
             // Test hook: pretends the connection failed with the given code, so the captions can be
             // checked without needing a server.
@@ -1995,8 +1995,7 @@ namespace AldaRio
                 // Every other control, nested ones included, cancels the countdown.
                 if (c != _btnMain && c != _cmbServer)
                 {
-                    Control k = c;
-                    k.MouseDown += delegate { StopCountdown("cancelled by a click in the window"); };
+                    c.MouseDown += delegate { StopCountdown("cancelled by a click in the window"); };
                     HookCountdownCancel(c);
                 }
             }

@@ -57,7 +57,7 @@ namespace AldaRio
 
 	// "RF Unity" shortcuts to AldaRio.exe on the desktop and in the Start menu. Each is made once; the verdict is kept in
 	// the state (desktop_shortcut / startmenu_shortcut).
-	public static partial class Shortcuts
+	public static class Shortcuts
 	{
 		public const string Name = "RF Unity";
 
