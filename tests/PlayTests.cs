@@ -24,7 +24,7 @@ namespace AldaRio.Tests
                 var release = Standin.Release("1.0.0", "files/RFClient.exe", File.ReadAllBytes(client), "files/RFClient_Data/data.bin", "data");
                 if (relayClient) Directory.CreateDirectory(Path.Combine(release, "files", "RFClient_Data", "StreamingAssets", "RfData"));
                 if (relayClient) File.WriteAllText(Path.Combine(release, "files", "RFClient_Data", "StreamingAssets", "RfData", "transport.json"), "{\"relay\": 1}");
-                S = new Standin(release, new[] { "--game-login-port", "0", "--game-zone-port", "0", "--game-voice-port", "0" }.Concat(more).ToArray());
+                S = new Standin(release, more);
                 var dir = Launcher.Temp();
                 Env = Env.Create(new[] { "--rfu-state", dir, "--rfu-dir", Path.Combine(dir, "game"), "--portal", S.Url });
                 new Updater(Env).Run(Mode.Install, true);

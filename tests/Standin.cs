@@ -19,7 +19,8 @@ namespace AldaRio.Tests
         {
             Data = Launcher.Temp();
             var dll = Path.Combine(Root(), "stubs", "Portal", "bin", "Debug", "net10.0", "Portal.dll");
-            var args = new List<string> { dll, "--port", "0", "--release", release, "--data", Data, "--pow-bits", "8", "--min-fill", "1" };
+            var args = new List<string> { dll, "--port", "0", "--release", release, "--data", Data, "--pow-bits", "8", "--min-fill", "1",
+                "--game-login-port", "0", "--game-zone-port", "0", "--game-voice-port", "0" };
             args.AddRange(more);
             _p = Process.Start(new ProcessStartInfo("dotnet", Program.Join(args)) { UseShellExecute = false, RedirectStandardOutput = true });
             for (string line; Url == null && (line = _p.StandardOutput.ReadLine()) != null; Out.AppendLine(line))
